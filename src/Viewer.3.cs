@@ -11,8 +11,6 @@ namespace CyriTia
     // Windows 版 Solsavik Image Viewer。mac版の見た目・キー操作をそのまま写す。
     partial class Viewer : Form, IMessageFilter
     {
-        enum Tool { None, Rotate, Crop, Mark }
-
         [STAThread]
         static int Main(string[] args)
         {

@@ -282,6 +282,98 @@ namespace CyriTia
             body.ResumeLayout();
         }
 
+        // 動画: えらんだ 範囲を 新しい 動画に、今の コマを 画像に 保存する
+        void VideoSection()
+        {
+            vInfo = Note(VRange());
+            vInfo.ForeColor = Color.White;
+            body.Controls.Add(vInfo);
+            var r1 = Row();
+            r1.Controls.Add(Btn("ここから", () => VMark(true)));
+            r1.Controls.Add(Btn("ここまで", () => VMark(false)));
+            r1.Controls.Add(Btn("全部に 戻す", () => { vStart = 0; vEnd = -1; vInfo.Text = VRange(); }));
+            body.Controls.Add(r1);
+            var mute = new CheckBox { Text = "音なしで 保存", Checked = vMute, AutoSize = true, ForeColor = Color.White, Margin = new Padding(0, 2, 0, 2) };
+            mute.CheckedChanged += (s, e) => vMute = mute.Checked;
+            body.Controls.Add(mute);
+            var r2 = Row();
+            var save = Btn("範囲を 動画で 保存", () => VSave(false));
+            save.BackColor = Amber; save.ForeColor = Color.Black;
+            r2.Controls.Add(save);
+            r2.Controls.Add(Btn("今の コマを 画像で 保存", () => VSave(true)));
+            body.Controls.Add(r2);
+        }
+
+        string VRange()
+        {
+            Func<double, string> m = t => (int)t / 60 + ":" + ((int)t % 60).ToString("00");
+            if (vStart <= 0 && vEnd < 0) return "再生中（全部）";
+            return "範囲 " + m(Math.Max(0, vStart)) + " – " + (vEnd < 0 ? "最後" : m(vEnd));
+        }
+
+        // 再生中の 位置を 始め（または 終わり）に する
+        void VMark(bool start)
+        {
+            double pos;
+            try { pos = (double)player.Ocx.controls.currentPosition; }
+            catch (Exception) { Toast("動画の 位置を 読めませんでした"); return; }
+            if (start ? vEnd >= 0 && pos >= vEnd : pos <= Math.Max(0, vStart)) { Toast("終わりは 始めより 後に してください"); return; }
+            if (start) vStart = pos; else vEnd = pos;
+            vInfo.Text = VRange();
+        }
+
+        async void VSave(bool frame)
+        {
+            if (vBusy) { Toast("保存中です。終わるまで お待ちください"); return; }
+            string src = items[idx], dest = null;
+            double pos = 0; int w = 0, h = 0;
+            if (frame)
+                try { dynamic o = player.Ocx; pos = (double)o.controls.currentPosition; w = (int)o.currentMedia.imageSourceWidth; h = (int)o.currentMedia.imageSourceHeight; }
+                catch (Exception) { Toast("動画の 位置を 読めませんでした"); return; }
+            vBusy = true;
+            try
+            {
+                var comp = new Windows.Media.Editing.MediaComposition();
+                var clip = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(await StorageFile.GetFileFromPathAsync(src));
+                comp.Clips.Add(clip);
+                string name = Path.Combine(Path.GetDirectoryName(src), Path.GetFileNameWithoutExtension(src));
+                if (frame)
+                {
+                    dest = Filters.FreeName(name + "_コマ.jpg");
+                    using (var st = await comp.GetThumbnailAsync(TimeSpan.FromSeconds(pos), w, h, Windows.Media.Editing.VideoFramePrecision.NearestFrame))
+                    using (var sb = await (await BitmapDecoder.CreateAsync(st)).GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight))
+                    {
+                        var buf = new Windows.Storage.Streams.Buffer((uint)(sb.PixelWidth * sb.PixelHeight * 4));
+                        sb.CopyToBuffer(buf);
+                        var px = new int[sb.PixelWidth * sb.PixelHeight];
+                        System.Buffer.BlockCopy(buf.ToArray(), 0, px, 0, px.Length * 4);
+                        using (var bmp = Filters.Put(px, sb.PixelWidth, sb.PixelHeight)) Filters.Save(bmp, dest, ImageFormat.Jpeg);
+                    }
+                }
+                else
+                {
+                    clip.TrimTimeFromStart = TimeSpan.FromSeconds(Math.Max(0, vStart));
+                    if (vEnd >= 0) clip.TrimTimeFromEnd = clip.OriginalDuration - TimeSpan.FromSeconds(vEnd);
+                    if (vMute) clip.Volume = 0;
+                    dest = Filters.FreeName(name + "_切り取り.mp4");
+                    File.WriteAllBytes(dest, new byte[0]);
+                    var why = await comp.RenderToFileAsync(await StorageFile.GetFileFromPathAsync(dest));
+                    if (why != Windows.Media.Transcoding.TranscodeFailureReason.None) throw new InvalidOperationException(why.ToString());
+                }
+                // 保存の 間に 別の ファイルへ 移っていても、元の 動画の すぐ 後ろに 並べる
+                int at = items.IndexOf(src);
+                if (at >= 0) { items.Insert(at + 1, dest); if (idx > at) idx++; }
+                Toast("保存しました: " + Path.GetFileName(dest));
+                UpdateTitle();
+            }
+            catch (Exception ex)
+            {
+                try { if (dest != null) File.Delete(dest); } catch (Exception) { }
+                Toast("保存できませんでした: " + ex.Message);
+            }
+            finally { vBusy = false; }
+        }
+
         void Section(string key, string title)
         {
             body.Controls.Add(Head(title));

@@ -2,8 +2,13 @@ using System;
 using System.Collections.Specialized;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Drawing.Printing;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Forms;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.Storage;
 using Microsoft.VisualBasic.FileIO;
 using Microsoft.Win32;
 
@@ -414,6 +419,46 @@ namespace CyriTia {
             try { p = CurrentFile(false); } catch (Exception) { p = null; }
             if (p == null) { Toast("コピーする 画像が ありません"); return; }
             Toast(CopyFileAndImage(p) ? (Logic.IsVideo(p) ? "動画の ファイルを コピーしました（Ctrl+V で 貼れます）" : "画像を コピーしました（チャット・メールに Ctrl+V で 貼れます）") : "コピーできませんでした");
+        }
+
+        // 共有: まず クリップボードへ（チャットには Ctrl+V）、それから Windows の 共有の 画面
+        async void Share() {
+            string p;
+            try { p = CurrentFile(false); } catch (Exception) { p = null; }
+            if (p == null) { Toast("共有する 画像が ありません"); return; }
+            CopyFileAndImage(p);
+            try {
+                shareName = Path.GetFileName(p);
+                shareFile = await StorageFile.GetFileFromPathAsync(p);
+                IDataTransferManagerInterop f = (IDataTransferManagerInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(DataTransferManager));
+                if (dtm == null) {
+                    Guid iid = new Guid("a5caee9b-8708-49d1-8d36-67d25a8da00c");
+                    dtm = (DataTransferManager)Marshal.GetObjectForIUnknown(f.GetForWindow(Handle, ref iid));
+                    dtm.DataRequested += (s, e) => { e.Request.Data.Properties.Title = shareName; e.Request.Data.SetStorageItems(new IStorageItem[] { shareFile }); };
+                }
+                f.ShowShareUIForWindow(Handle);
+            } catch (Exception) { Toast("共有の 画面を 開けませんでした。クリップボードに 入れたので Ctrl+V で 貼れます"); }
+        }
+
+        // 印刷: 余白の 内側に 縦横比を 保って いっぱいに、横長なら 用紙も 横に
+        void PrintCur() {
+            string p;
+            try { p = CurrentFile(true); } catch (Exception) { p = null; }
+            if (p == null) { Toast("印刷する 画像が ありません"); return; }
+            try {
+                using (Image im = Image.FromStream(new MemoryStream(File.ReadAllBytes(p))))
+                using (PrintDocument doc = new PrintDocument { DocumentName = Path.GetFileName(p) })
+                using (PrintDialog dlg = new PrintDialog { Document = doc, UseEXDialog = true }) {
+                    doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = im.Width > im.Height;
+                    doc.PrintPage += (s, e) => {
+                        Rectangle m = e.MarginBounds;
+                        double k = Math.Min((double)m.Width / im.Width, (double)m.Height / im.Height);
+                        int w = (int)(im.Width * k), h = (int)(im.Height * k);
+                        e.Graphics.DrawImage(im, m.X + (m.Width - w) / 2, m.Y + (m.Height - h) / 2, w, h);
+                    };
+                    if (dlg.ShowDialog(this) == DialogResult.OK) doc.Print();
+                }
+            } catch (Exception ex) { Toast("印刷できませんでした: " + ex.Message); }
         }
     }
 }

@@ -111,6 +111,32 @@ namespace CyriTia
         bool vBusy;
         Label vInfo;
 
+        static Viewer()
+        {
+            // 編集パネルの 欄（この 順に 並ぶ）
+            Feats = new[]
+            {
+                new[] { "tone", "色調" }, new[] { "sharp", "くっきり・ぼかし" }, new[] { "crop", "切り抜き" },
+                new[] { "size", "大きさ" }, new[] { "turn", "回す・裏返す" }, new[] { "mosaic", "モザイク" },
+                new[] { "brush", "ブラシ・スポイト" }, new[] { "text", "文字入れ" }, new[] { "white", "白飛ばし" },
+                new[] { "video", "動画の 切り取り・コマ保存" },
+            };
+            EditConf = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "FenmeVio", "ImageViewer", "hidden-features.txt");
+            PanelBg = Color.FromArgb(44, 44, 50);
+            Amber = Color.FromArgb(245, 158, 11);
+            Sepia = new ColorMatrix(new float[][]
+            {
+                new float[] { .393f, .349f, .272f, 0, 0 },
+                new float[] { .769f, .686f, .534f, 0, 0 },
+                new float[] { .189f, .168f, .131f, 0, 0 },
+                new float[] { 0, 0, 0, 1, 0 },
+                new float[] { 0, 0, 0, 0, 1 },
+            });
+            // 切り抜きの 比率（幅 ÷ 高さ）: 自由, 1:1, 4:3, 3:4, 16:9, 9:16
+            Ratios = new[] { 0, 1, 4 / 3.0, 3 / 4.0, 16 / 9.0, 9 / 16.0 };
+        }
+
         public Viewer()
         {
             loop = LoadLoop();
@@ -430,7 +456,7 @@ namespace CyriTia
                 chk.Stop(); HideCover();
                 vStart = 0; vEnd = -1;
                 ApplyLoop();
-                vInfo.Text = "再生中（全部）";
+                if (vInfo != null) vInfo.Text = "再生中（全部）";
                 Invalidate();
             };
             chk.Start();

@@ -14,6 +14,6 @@ namespace CyriTia
         /// <summary>
         /// Returns null until the control handle has been created.
         /// </summary>
-        public object Ocx => GetOcx();
+        public dynamic Ocx => GetOcx();
     }
 }
