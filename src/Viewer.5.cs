@@ -449,7 +449,7 @@ namespace CyriTia {
                 using (Image im = Image.FromStream(new MemoryStream(File.ReadAllBytes(p))))
                 using (PrintDocument doc = new PrintDocument { DocumentName = Path.GetFileName(p) })
                 using (PrintDialog dlg = new PrintDialog { Document = doc, UseEXDialog = true }) {
-                    doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = im.Width > im.Height;
+                    doc.DefaultPageSettings.Landscape = im.Width > im.Height;
                     doc.PrintPage += (s, e) => {
                         Rectangle m = e.MarginBounds;
                         double k = Math.Min((double)m.Width / im.Width, (double)m.Height / im.Height);

@@ -317,9 +317,10 @@ namespace CyriTia
         {
             using (var img = Image.FromStream(s))
             {
-                // The image is redrawn into a new premultiplied bitmap so the result no longer
-                // depends on the source stream, which is disposed right after this returns.
-                var b = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppPArgb);
+                // The image is redrawn into a new 32-bit bitmap so the result no longer depends on
+                // the source stream, which is disposed right after this returns. It is not
+                // premultiplied: libgdiplus crashes turning a premultiplied bitmap that was drawn on.
+                var b = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppArgb);
                 using (var g = Graphics.FromImage(b))
                 {
                     g.Clear(Color.Transparent);

@@ -121,31 +121,7 @@ namespace CyriTia
             {
                 try
                 {
-                    using (var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite,
-                        FileShare.None))
-                    {
-                        var dec = BitmapDecoder.Create(fs,
-                            BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile,
-                            BitmapCacheOption.None);
-                        var frame = dec.Frames[0];
-                        int orient = 1;
-                        try
-                        {
-                            object o = frame.Metadata == null ? null : ((BitmapMetadata)frame.Metadata).GetQuery("System.Photo.Orientation");
-                            if (o != null) orient = Convert.ToInt32(o);
-                        }
-                        catch (Exception) { }
-
-                        if (!Logic.Flip(orient))
-                        {
-                            var w = frame.CreateInPlaceBitmapMetadataWriter();
-                            if (w != null)
-                            {
-                                w.SetQuery("System.Photo.Orientation", (ushort)OrientFor((Logic.Rotate(orient) + addDeg) % 360));
-                                if (w.TrySave()) return "";
-                            }
-                        }
-                    }
+                    if (SaveOrient(path, addDeg)) return "";
                 }
                 catch (Exception) { }
             }
@@ -186,6 +162,37 @@ namespace CyriTia
                 try { File.Delete(path + ".solsavik-tmp"); } catch (Exception) { }
                 return null;
             }
+        }
+
+        // WPF の 無い 所（Mono）では 呼んだ 時点で 投げるので、呼ぶ 側の try が 拾って GDI+ で 回す
+        static bool SaveOrient(string path, int addDeg)
+        {
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite,
+                FileShare.None))
+            {
+                var dec = BitmapDecoder.Create(fs,
+                    BitmapCreateOptions.PreservePixelFormat | BitmapCreateOptions.IgnoreColorProfile,
+                    BitmapCacheOption.None);
+                var frame = dec.Frames[0];
+                int orient = 1;
+                try
+                {
+                    object o = frame.Metadata == null ? null : ((BitmapMetadata)frame.Metadata).GetQuery("System.Photo.Orientation");
+                    if (o != null) orient = Convert.ToInt32(o);
+                }
+                catch (Exception) { }
+
+                if (!Logic.Flip(orient))
+                {
+                    var w = frame.CreateInPlaceBitmapMetadataWriter();
+                    if (w != null)
+                    {
+                        w.SetQuery("System.Photo.Orientation", (ushort)OrientFor((Logic.Rotate(orient) + addDeg) % 360));
+                        if (w.TrySave()) return true;
+                    }
+                }
+            }
+            return false;
         }
 
         public static int OrientFor(int deg)
