@@ -291,7 +291,7 @@ namespace CyriTia
             var r1 = Row();
             r1.Controls.Add(Btn("ここから", () => VMark(true)));
             r1.Controls.Add(Btn("ここまで", () => VMark(false)));
-            r1.Controls.Add(Btn("全部に 戻す", () => { vStart = 0; vEnd = -1; vInfo.Text = VRange(); }));
+            r1.Controls.Add(Btn("全部に 戻す", () => { vStart = 0; vEnd = -1; vInfo.Text = VRange(); Toast("範囲を 全部に 戻しました"); }));
             body.Controls.Add(r1);
             var mute = new CheckBox { Text = "音なしで 保存", Checked = vMute, AutoSize = true, ForeColor = Color.White, Margin = new Padding(0, 2, 0, 2) };
             mute.CheckedChanged += (s, e) => vMute = mute.Checked;
@@ -307,8 +307,7 @@ namespace CyriTia
         string VRange()
         {
             Func<double, string> m = t => (int)t / 60 + ":" + ((int)t % 60).ToString("00");
-            if (vStart <= 0 && vEnd < 0) return "再生中（全部）";
-            return "範囲 " + m(Math.Max(0, vStart)) + " – " + (vEnd < 0 ? "最後" : m(vEnd));
+            return vStart <= 0 && vEnd < 0 ? "範囲 全部" : "範囲 " + m(Math.Max(0, vStart)) + " – " + (vEnd < 0 ? "最後" : m(vEnd));
         }
 
         // 再生中の 位置を 始め（または 終わり）に する

@@ -419,6 +419,10 @@ namespace CyriTia
             }
             catch (Exception)
             {
+                // A player that could not be created (no Windows Media Player; Mono's AxHost) is
+                // taken off the form, so nothing later asks it to hide or to handle keys; Mono's
+                // failed Controls.Add also leaves the form's layout suspended.
+                if (player != null && !player.Created) { Controls.Remove(player); player.Dispose(); player = null; ResumeLayout(); }
                 StopVideo();
                 Toast("この動画は流せませんでした（Windows の動画の部品が無いか、形式に対応していません）");
             }
