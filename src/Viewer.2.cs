@@ -164,7 +164,7 @@ namespace CyriTia
             }
             if (fullBtn != null) fullBtn.Text = fullscreen ? "全画面を やめる" : "⛶ 全画面";
             if (tools != null) tools.Visible = !fullscreen;      // 全画面は 見て 操るだけ
-            PlacePen(); Layout2(); Invalidate();
+            PlacePen(); Layout2(); UpdateTitle(); Invalidate();
             if (fullscreen) ToolsWake();
         }
 
@@ -397,7 +397,7 @@ namespace CyriTia
         protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); EdgeHover(new Point(-1, -1)); }   // 窓から マウスが 出たら 端の 目印も 消す
 
         protected override void OnResize(EventArgs e)
-        { base.OnResize(e); Layout2(); Invalidate(); }
+        { base.OnResize(e); Layout2(); UpdateTitle(); Invalidate(); }
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -93,8 +93,8 @@ namespace CyriTia
             // Contrast scales around 0.5: at contrast 100, ct is 2 and the offset is -0.5, so 0.5
             // maps to 2×0.5 − 0.5 = 0.5 and mid-grey does not move.
             float ofs = (1f - ct) / 2f;               // 中間調を 動かさない
-            // Temperature shifts red up and blue down by the same amount: temp 100 gives 0.1 × 80
-            // = 8 in the offset row, which is added to the normalized 0..1 channel.
+            // Temperature shifts red up and blue down by the same amount: temp 100 gives 0.1 in
+            // the offset row, a tenth of the normalized 0..1 channel.
             float warm = temp / 1000f;                // 色温度: 暖（黄）＋ ／ 寒（青）−
             const float wr = 0.3086f, wg = 0.6094f, wb = 0.0820f;   // NTSC 輝度
             // Saturation mixes each channel toward luminance with these weights; at sat -100, sa
@@ -106,7 +106,7 @@ namespace CyriTia
                 new float[]{ ct*b2,    ct*(b2+sa), ct*b2, 0, 0 },
                 new float[]{ ct*c,    ct*c,    ct*(c+sa), 0, 0 },
                 new float[]{ 0,0,0,1,0 },
-                new float[]{ ofs+br+warm*80f, ofs+br, ofs+br-warm*80f, 0, 1 }
+                new float[]{ ofs+br+warm, ofs+br, ofs+br-warm, 0, 1 }
             });
         }
 
@@ -362,6 +362,7 @@ namespace CyriTia
                 // 保存の 間に 別の ファイルへ 移っていても、元の 動画の すぐ 後ろに 並べる
                 int at = items.IndexOf(src);
                 if (at >= 0) { items.Insert(at + 1, dest); if (idx > at) idx++; }
+                lock (lk) { cache.Clear(); }    // 先読みの キーは items の 位置
                 Toast("保存しました: " + Path.GetFileName(dest));
                 UpdateTitle();
             }
@@ -453,7 +454,7 @@ namespace CyriTia
                     var pRow = Row();
                     sw = Btn("  ", null); sw.BackColor = ink; sw.Width = 34; sw.AutoSize = false; sw.Height = 26;
                     sw.Click += (s, e) => { using (var dlg = new ColorDialog { Color = ink })
-                        if (dlg.ShowDialog() == DialogResult.OK) ink = dlg.Color; };
+                        if (dlg.ShowDialog() == DialogResult.OK) sw.BackColor = ink = dlg.Color; };
                     pRow.Controls.Add(Btn("ブラシで 塗る", () => SetTool(Tool.Brush)));
                     pRow.Controls.Add(sw);
                     pRow.Controls.Add(Btn("スポイト", () => SetTool(Tool.Picker)));
@@ -467,11 +468,10 @@ namespace CyriTia
                     Slider("文字の 大きさ", 10, 400, textSize, v => textSize = v);
                     tsw = Btn("色", null); tsw.BackColor = textC;
                     // The label text is black or white depending on which gives contrast with the
-                    // chosen colour. It is set only when the panel is built, not after a new
-                    // colour is picked.
+                    // chosen colour, set again after a new colour is picked.
                     tsw.ForeColor = textC.GetBrightness() > 0.5 ? Color.Black : Color.White;
                     tsw.Click += (s, e) => { using (var dlg = new ColorDialog { Color = textC })
-                        if (dlg.ShowDialog() == DialogResult.OK) textC = dlg.Color; };
+                        if (dlg.ShowDialog() == DialogResult.OK) { tsw.BackColor = textC = dlg.Color; tsw.ForeColor = textC.GetBrightness() > 0.5 ? Color.Black : Color.White; } };
                     var edge = new CheckBox { Text = "縁取り", Checked = textEdge, AutoSize = true, ForeColor = Color.White, Margin = new Padding(4,6,4,0) };
                     edge.CheckedChanged += (s, e) => textEdge = edge.Checked;
                     var shp = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 80 };

@@ -212,8 +212,8 @@ namespace CyriTia {
             lock (lk) { cache.Clear(); }
             // The copy is inserted right after the current item, so idx still points at the source
             // and stepping forward lands on the copy.
-            if (!ow) { items.Insert(idx + 1, dest); Toast("別名で 保存しました: " + Path.GetFileName(dest)); }
-            else Toast(overwrite == ow ? "上書き 保存しました（元の 画像は ごみ箱に 入れました）" : "この 形式は 上書きできないので PNG で 別名 保存しました");
+            if (!ow) { items.Insert(idx + 1, dest); Toast(overwrite == ow ? "別名で 保存しました: " + Path.GetFileName(dest) : "この 形式は 上書きできないので PNG で 別名 保存しました"); }
+            else Toast("上書き 保存しました（元の 画像は ごみ箱に 入れました）");
             UpdateTitle();
             return true;
         }

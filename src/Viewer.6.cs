@@ -258,16 +258,17 @@ namespace CyriTia
         }
         public static Color Average(Bitmap b, Rectangle r)
         {
-            // Locking only r means Scan0 points at the top-left of the cell. The rect must be
-            // non-empty and inside the bitmap; MosaicLine makes sure of this before calling.
-            var d = b.LockBits(r, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            // The whole bitmap is locked and each row read from the cell's offset (libgdiplus
+            // writes a locked part back at (0, 0) on unlock). The rect must be non-empty and
+            // inside the bitmap; MosaicLine makes sure of this before calling.
+            var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             long sr = 0, sg = 0, sb = 0, sa = 0;
             int[] row = new int[r.Width];
             try
             {
                 for (int y = 0; y < r.Height; y++)
                 {
-                    Marshal.Copy(d.Scan0 + y * d.Stride, row, 0, r.Width);
+                    Marshal.Copy(d.Scan0 + (r.Y + y) * d.Stride + r.X * 4, row, 0, r.Width);
                     foreach (int c in row)
                     {
                         sa += (c >> 24) & 0xFF;

@@ -351,7 +351,7 @@ namespace CyriTia
                 idx = i;
                 Swap(null);
                 info = new Info();
-                Toast("この画像は読めませんでした（形式に対応する Windows の部品が無いか、壊れています）");
+                Toast(failMsg = "この画像は読めませんでした（形式に対応する Windows の部品が無いか、壊れています）");
                 UpdateTitle();
                 return;
             }
@@ -424,7 +424,7 @@ namespace CyriTia
                 // failed Controls.Add also leaves the form's layout suspended.
                 if (player != null && !player.Created) { Controls.Remove(player); player.Dispose(); player = null; ResumeLayout(); }
                 StopVideo();
-                Toast("この動画は流せませんでした（Windows の動画の部品が無いか、形式に対応していません）");
+                Toast(failMsg = "この動画は流せませんでした（Windows の動画の部品が無いか、形式に対応していません）");
             }
             UpdateTitle();
             Invalidate();

@@ -115,6 +115,8 @@ namespace CyriTia
         {
             string ext = Path.GetExtension(path).ToLowerInvariant();
             bool isJpeg = ext == ".jpg" || ext == ".jpeg" || ext == ".jpe" || ext == ".jfif";
+            // libgdiplus (Mono) ignores the JPEG encoder's lossless turn, so there the pixels are turned.
+            bool lossless = isJpeg && Type.GetType("Mono.Runtime") == null;
 
             // JPEG で鏡映の無い物は 向きの印だけを書き換える。画素は一つも触らない。
             if (isJpeg)
@@ -132,7 +134,7 @@ namespace CyriTia
                 using (var img = System.Drawing.Image.FromStream(
                     new MemoryStream(File.ReadAllBytes(path))))
                 {
-                    if (isJpeg)
+                    if (lossless)
                     {
                         var enc = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders()
                             .First(c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -150,12 +152,12 @@ namespace CyriTia
                         img.RotateFlip(addDeg == 90 ? RotateFlipType.Rotate90FlipNone
                             : addDeg == 180 ? RotateFlipType.Rotate180FlipNone
                             : RotateFlipType.Rotate270FlipNone);
-                        img.Save(tmp, fmt);
+                        Filters.Save((Bitmap)img, tmp, fmt);
                     }
                 }
                 File.Copy(tmp, path, true);
                 File.Delete(tmp);
-                return isJpeg ? "" : "re";
+                return lossless ? "" : "re";
             }
             catch (Exception)
             {

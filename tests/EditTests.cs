@@ -124,6 +124,38 @@ namespace CyriTia.Tests
         }
 
         [Fact]
+        public void OverwriteOfAFormatThatCantBeWrittenBackSavesAPngCopy()
+        {
+            string p;
+            var v = Editing("a.ico", 40, 20, Color.Red, out p);
+            v.Press("半分");
+            v.Press("上書き保存");
+            Assert.Equal("この 形式は 上書きできないので PNG で 別名 保存しました", v.Msg);
+            using (var b = new Bitmap(Path.Combine(Path.GetDirectoryName(p), "a_編集.png"))) Assert.Equal(new Size(20, 10), b.Size);
+            v.Dispose();
+        }
+
+        [Fact]
+        public void MosaicThenUndoGivesThePictureBackUnchanged()
+        {
+            string p;
+            var v = Editing("a.png", 400, 300, Color.White, out p);
+            using (var g = Graphics.FromImage(v.Base)) g.FillRectangle(Brushes.Black, 200, 0, 200, 300);
+            using (var before = (Bitmap)v.Base.Clone())
+            {
+                v.Press("なぞって モザイク");
+                Point a = v.At(180, 6), b = v.At(220, 100);
+                v.Down(a.X, a.Y); v.Hover(b.X, b.Y); v.Up(b.X, b.Y);
+                Assert.NotEqual(before.GetPixel(199, 100), v.Base.GetPixel(199, 100));
+                v.Key(Keys.Control | Keys.Z);
+                for (int x = 0; x < 400; x++)
+                    for (int y = 0; y < 300; y++)
+                        Assert.Equal(before.GetPixel(x, y), v.Base.GetPixel(x, y));
+            }
+            Done(v);
+        }
+
+        [Fact]
         public void AHiddenFeatureStaysHiddenInANewViewer()
         {
             string conf = (string)typeof(Viewer).GetField("EditConf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
@@ -168,6 +200,9 @@ namespace CyriTia.Tests
             m = Viewer.ToneMatrix(100, 0, -100, 100);
             Assert.Equal(m[0, 0], m[0, 1], 4);
             Assert.True(m[4, 0] > 0.5f && m[4, 2] < 0.5f && Math.Abs(m[4, 1] - 0.5f) < 1e-4);
+            m = Viewer.ToneMatrix(0, 0, 0, 100);
+            Assert.Equal(0.1f, m[4, 0], 4);
+            Assert.Equal(-0.1f, m[4, 2], 4);
         }
 
         [Fact]

@@ -43,6 +43,22 @@ namespace CyriTia.Tests
         }
 
         [Fact]
+        public void TheLoopChoiceIsWhatANewViewerReads()
+        {
+            bool was;
+            using (var v = new TestViewer())
+            {
+                was = (bool)v.Get("loop");
+                v.Press(was ? "↻ くり返し オン" : "↻ くり返し オフ");
+            }
+            using (var v = new TestViewer())
+            {
+                Assert.Equal(!was, (bool)v.Get("loop"));
+                v.Press(was ? "↻ くり返し オフ" : "↻ くり返し オン");
+            }
+        }
+
+        [Fact]
         public void VideoShowsItsToastAndTheSectionEndsEverySaveInAToast()
         {
             string d = Pics.Dir();

@@ -21,6 +21,14 @@ namespace CyriTia.Tests
         public void Hover(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
         public void Up(int x, int y) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
 
+        // What OnPaint draws, without the child controls
+        public Bitmap Shot()
+        {
+            var b = new Bitmap(ClientSize.Width, ClientSize.Height);
+            using (var g = Graphics.FromImage(b)) OnPaint(new PaintEventArgs(g, ClientRectangle));
+            return b;
+        }
+
         public object Get(string name)
         {
             return typeof(Viewer).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(this);

@@ -1,7 +1,11 @@
+using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CyriTia.Tests
@@ -73,6 +77,124 @@ namespace CyriTia.Tests
                 Assert.EndsWith("  100% - ネコビューア", v.Text);
                 v.Key(Keys.D0);
                 Assert.Equal(fit, v.Text);
+                v.ClientSize = new Size(600, 400);
+                Assert.EndsWith("  15% - ネコビューア", v.Text);
+            }
+        }
+
+        [Fact]
+        public void TurnShowsSavesAPngOrAJpegTurnedAndUndoTakesTheViewBack()
+        {
+            string d = Pics.Dir(), png = Pics.Make(d, "a.png", 60, 40, Color.Red), jpg = Path.Combine(d, "b.jpg");
+            using (var b = new Bitmap(60, 40))
+            {
+                using (var g = Graphics.FromImage(b)) { g.Clear(Color.Blue); g.FillRectangle(Brushes.Red, 0, 0, 24, 16); }
+                b.Save(jpg, ImageFormat.Jpeg);
+            }
+            using (var v = new TestViewer())
+            {
+                v.Open(png);
+                v.Key(Keys.R);
+                Assert.Equal(new Size(40, 60), v.Img.Size);
+                Assert.StartsWith("a.png  1 / 2  40 × 60", v.Text);
+                v.Press("元に戻す");
+                Assert.Equal(new Size(60, 40), v.Img.Size);
+                v.Key(Keys.R);
+                v.Press("保存");
+                Assert.Equal("向きを保存しました", v.Msg);
+                using (var b = new Bitmap(png)) Assert.Equal(new Size(40, 60), b.Size);
+
+                v.Key(Keys.Right);
+                v.Key(Keys.R);
+                v.Press("保存");
+                using (var b = new Bitmap(jpg))
+                {
+                    Assert.Equal(new Size(40, 60), b.Size);
+                    Assert.True(b.GetPixel(34, 5).R > 200 && b.GetPixel(5, 5).B > 200, b.GetPixel(34, 5) + " " + b.GetPixel(5, 5));
+                }
+            }
+        }
+
+        [Fact]
+        public void DeleteTakesTheFileAwayAndShowsTheNext()
+        {
+            string d = Pics.Dir(), p = Pics.Make(d, "1.png", 30, 20, Color.Red);
+            Pics.Make(d, "2.png", 30, 20, Color.Blue);
+            using (var v = new TestViewer())
+            {
+                v.Open(p);
+                v.Key(Keys.Delete);
+                Assert.False(File.Exists(p));
+                Assert.StartsWith("2.png  1 / 1", v.Text);
+                Assert.StartsWith("ごみ箱へ移しました", v.Msg);
+            }
+        }
+
+        [Fact]
+        public void CtrlCPutsTheFileOnTheClipboard()
+        {
+            string p = Pics.Make(Pics.Dir(), "a.png", 30, 20, Color.Red);
+            using (var v = new TestViewer())
+            {
+                v.Open(p);
+                v.Key(Keys.Control | Keys.C);
+                Assert.Equal(Path.GetFullPath(p), Clipboard.GetFileDropList().Cast<string>().Single());
+                Assert.StartsWith("画像を コピーしました", v.Msg);
+            }
+        }
+
+        [Fact]
+        public void IShowsTheNamePixelsAndFormat()
+        {
+            string p = Pics.Make(Pics.Dir(), "a.png", 30, 20, Color.Red);
+            using (var v = new TestViewer())
+            {
+                v.Open(p);
+                Color plain = v.Shot().GetPixel(14, 14);
+                v.Key(Keys.I);
+                Assert.NotEqual(plain, v.Shot().GetPixel(14, 14));
+                string t = (string)v.Call("InfoText");
+                Assert.StartsWith("a.png\n30 × 20　0.0MP　Png\n", t);
+            }
+        }
+
+        [Fact]
+        public void F11FillsTheScreenAndEscGivesTheSizeBack()
+        {
+            string p = Pics.Make(Pics.Dir(), "tall.png", 2000, 3000, Color.Green);
+            using (var v = new TestViewer())
+            {
+                v.Open(p);
+                Rectangle was = v.Bounds;
+                v.Key(Keys.F11);
+                Assert.Equal(FormBorderStyle.None, v.FormBorderStyle);
+                Assert.Equal(Screen.FromControl(v).Bounds, v.Bounds);
+                Assert.EndsWith("  " + Math.Round((double)v.Get("zoom") * 100) + "% - ネコビューア", v.Text);
+                v.Key(Keys.Escape);
+                Assert.Equal(FormBorderStyle.Sizable, v.FormBorderStyle);
+                Assert.Equal(was, v.Bounds);
+                Assert.EndsWith("  " + Math.Round((double)v.Get("zoom") * 100) + "% - ネコビューア", v.Text);
+            }
+        }
+
+        [Fact]
+        public void OpenWithWritesTheOpenCommandForTheExe()
+        {
+            string exe = Application.ExecutablePath, key = @"Software\Classes\Applications\" + Path.GetFileName(exe);
+            using (var v = new TestViewer())
+            {
+                v.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "右クリックの「プログラムから開く」に出す").PerformClick();
+                Assert.StartsWith("画像・動画を右クリック", v.Msg);
+            }
+            try
+            {
+                using (var k = Registry.CurrentUser.OpenSubKey(key + @"\shell\open\command"))
+                    Assert.Equal("\"" + exe + "\" \"%1\"", k.GetValue(""));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(key, false);
+                foreach (var ext in Logic.AllExts) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + ext + @"\OpenWithList\" + Path.GetFileName(exe), false);
             }
         }
 
@@ -87,6 +209,7 @@ namespace CyriTia.Tests
                 File.WriteAllText(Path.Combine(d, "bad.png"), "not a picture");
                 v.Open(Path.Combine(d, "bad.png"));
                 Assert.StartsWith("この画像は読めませんでした", v.Msg);
+                Assert.Equal(v.Msg, v.Get("failMsg"));
             }
         }
     }
