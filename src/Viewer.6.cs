@@ -211,76 +211,78 @@ namespace CyriTia
             // start point.
             int steps = Math.Max(1, (int)(len / Math.Max(1f, rad / 2)));
 
-            using (Graphics g = Graphics.FromImage(dst))
+            // The whole source is locked once for the stroke: libgdiplus writes a locked part back
+            // at (0, 0) on unlock, so a cell is read at its offset, never locked alone.
+            var sd = src.LockBits(new Rectangle(0, 0, src.Width, src.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            try
             {
-                for (int t = 0; t <= steps; t++)
+                using (Graphics g = Graphics.FromImage(dst))
                 {
-                    double cx = a.X + (b.X - a.X) * (double)t / steps, cy = a.Y + (b.Y - a.Y) * (double)t / steps;
-                    // The block indices come from a floor divide by n, so blocks sit on a fixed
-                    // global grid no matter where the stroke passes.
-                    for (int by = (int)Math.Floor((cy - rad) / n), loopTo = (int)Math.Floor((cy + rad) / n); by <= loopTo; by++)
+                    for (int t = 0; t <= steps; t++)
                     {
-                        for (int bx = (int)Math.Floor((cx - rad) / n), loopTo1 = (int)Math.Floor((cx + rad) / n); bx <= loopTo1; bx++)
+                        double cx = a.X + (b.X - a.X) * (double)t / steps, cy = a.Y + (b.Y - a.Y) * (double)t / steps;
+                        // The block indices come from a floor divide by n, so blocks sit on a fixed
+                        // global grid no matter where the stroke passes.
+                        for (int by = (int)Math.Floor((cy - rad) / n), loopTo = (int)Math.Floor((cy + rad) / n); by <= loopTo; by++)
                         {
-                            double dx = bx * n + n / 2.0, dy = by * n + n / 2.0;
-                            // The test allows an extra half block, so a block is kept when its
-                            // centre lies within rad + n/2 of the stamp centre.
-                            if ((dx - cx) * (dx - cx) + (dy - cy) * (dy - cy) > (rad + n / 2.0) * (rad + n / 2.0))
-                                continue;
-                            Rectangle cell = Rectangle.Intersect(new Rectangle(bx * n, by * n, n, n), new Rectangle(0, 0, dst.Width, dst.Height));
-                            if (cell.Width <= 0 || cell.Height <= 0)
-                                continue;
-                            // The column index goes in the high 32 bits and the row index, taken
-                            // as unsigned, in the low bits. Negative indices therefore still give
-                            // distinct keys.
-                            long key = (long)bx << 32 ^ (uint)by;
-                            // Each block is filled only once per done set. Later stamps do not
-                            // average pixels that are already pixelated, because the colour always
-                            // comes from src, not dst.
-                            if (done.Add(key))
+                            for (int bx = (int)Math.Floor((cx - rad) / n), loopTo1 = (int)Math.Floor((cx + rad) / n); bx <= loopTo1; bx++)
                             {
-                                var p = Average(src, cell);
-                                System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(p);
-                                try
+                                double dx = bx * n + n / 2.0, dy = by * n + n / 2.0;
+                                // The test allows an extra half block, so a block is kept when its
+                                // centre lies within rad + n/2 of the stamp centre.
+                                if ((dx - cx) * (dx - cx) + (dy - cy) * (dy - cy) > (rad + n / 2.0) * (rad + n / 2.0))
+                                    continue;
+                                Rectangle cell = Rectangle.Intersect(new Rectangle(bx * n, by * n, n, n), new Rectangle(0, 0, dst.Width, dst.Height));
+                                if (cell.Width <= 0 || cell.Height <= 0)
+                                    continue;
+                                // The column index goes in the high 32 bits and the row index, taken
+                                // as unsigned, in the low bits. Negative indices therefore still give
+                                // distinct keys.
+                                long key = (long)bx << 32 ^ (uint)by;
+                                // Each block is filled only once per done set. Later stamps do not
+                                // average pixels that are already pixelated, because the colour always
+                                // comes from src, not dst.
+                                if (done.Add(key))
                                 {
-                                    g.FillRectangle(brush, cell);
-                                }
-                                finally
-                                {
-                                    if (brush != null)
-                                        ((System.IDisposable)brush).Dispose();
+                                    var p = Average(sd, cell);
+                                    System.Drawing.SolidBrush brush = new System.Drawing.SolidBrush(p);
+                                    try
+                                    {
+                                        g.FillRectangle(brush, cell);
+                                    }
+                                    finally
+                                    {
+                                        if (brush != null)
+                                            ((System.IDisposable)brush).Dispose();
+                                    }
                                 }
                             }
                         }
                     }
                 }
             }
-        }
-        public static Color Average(Bitmap b, Rectangle r)
-        {
-            // The whole bitmap is locked and each row read from the cell's offset (libgdiplus
-            // writes a locked part back at (0, 0) on unlock). The rect must be non-empty and
-            // inside the bitmap; MosaicLine makes sure of this before calling.
-            var d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            long sr = 0, sg = 0, sb = 0, sa = 0;
-            int[] row = new int[r.Width];
-            try
-            {
-                for (int y = 0; y < r.Height; y++)
-                {
-                    Marshal.Copy(d.Scan0 + (r.Y + y) * d.Stride + r.X * 4, row, 0, r.Width);
-                    foreach (int c in row)
-                    {
-                        sa += (c >> 24) & 0xFF;
-                        sr += (c >> 16) & 0xFF;
-                        sg += (c >> 8) & 0xFF;
-                        sb += c & 0xFF;
-                    }
-                }
-            }
             finally
             {
-                b.UnlockBits(d);
+                src.UnlockBits(sd);
+            }
+        }
+        public static Color Average(System.Drawing.Imaging.BitmapData d, Rectangle r)
+        {
+            // d is the whole bitmap, locked as 32-bit ARGB, so each row is read from the cell's
+            // offset. The rect must be non-empty and inside the bitmap; MosaicLine makes sure of
+            // this before calling.
+            long sr = 0, sg = 0, sb = 0, sa = 0;
+            int[] row = new int[r.Width];
+            for (int y = 0; y < r.Height; y++)
+            {
+                Marshal.Copy(d.Scan0 + (r.Y + y) * d.Stride + r.X * 4, row, 0, r.Width);
+                foreach (int c in row)
+                {
+                    sa += (c >> 24) & 0xFF;
+                    sr += (c >> 16) & 0xFF;
+                    sg += (c >> 8) & 0xFF;
+                    sb += c & 0xFF;
+                }
             }
             long n = (long)r.Width * r.Height;
             // Alpha is averaged too, so a cell that is partly transparent ends up with partial
