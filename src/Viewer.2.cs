@@ -200,8 +200,9 @@ namespace CyriTia
             try { Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(p, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin); }
             catch (Exception) { Toast("ごみ箱へ移せませんでした"); return; }
             // RemoveAt shifts every later index down by one, so cached entries keyed by index
-            // would point at the wrong files. All of them are disposed, not just the current one.
-            lock (lk) { foreach (var b in cache.Values) b.Item1.Dispose(); cache.Clear(); }
+            // would point at the wrong files. All of them are disposed, not just the current one, and
+            // the list becomes a copy, so a look-ahead still loading sees a new list and drops its bitmap.
+            lock (lk) { foreach (var b in cache.Values) b.Item1.Dispose(); cache.Clear(); items = new List<string>(items); }
             items.RemoveAt(idx);
             dels.Push(Tuple.Create(p, idx));
             Toast("ごみ箱へ移しました（Ctrl+Z で戻す）: " + Path.GetFileName(p));
@@ -251,7 +252,7 @@ namespace CyriTia
             // example, deleted at index 5 with 3 items left gives an insert at index 3, the end.
             items.Insert(Math.Min(top.Item2, items.Count), p);
             int i = items.IndexOf(p);
-            lock (lk) cache.Clear();
+            lock (lk) { cache.Clear(); items = new List<string>(items); }
             Show(i, false);
             Toast("元に戻しました" + (dels.Count > 0 ? "（あと " + dels.Count + " 個 戻せます）" : ""));
         }

@@ -116,7 +116,8 @@ namespace CyriTia
             if (ebase == null || Pending == 0) return;
             // The rendered bitmap becomes the new ebase, so img is cleared first; Push disposes
             // redo entries and old undo entries unless they are img, and an unchanged img there
-            // would escape that check.
+            // would escape that check. A slider moved since the last render is drawn first.
+            if (renderT.Enabled) Render();
             var rendered = img;                     // 今 見えている色替え後の画像
             img = null;                            // Push で 解放しないように
             Push();                                // 元の ebase を 戻す履歴へ
@@ -362,7 +363,7 @@ namespace CyriTia
                 // 保存の 間に 別の ファイルへ 移っていても、元の 動画の すぐ 後ろに 並べる
                 int at = items.IndexOf(src);
                 if (at >= 0) { items.Insert(at + 1, dest); if (idx > at) idx++; }
-                lock (lk) { cache.Clear(); }    // 先読みの キーは items の 位置
+                lock (lk) { cache.Clear(); items = new List<string>(items); }    // 先読みの キーは items の 位置
                 Toast("保存しました: " + Path.GetFileName(dest));
                 UpdateTitle();
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -208,8 +209,9 @@ namespace CyriTia {
             }
             dirty = false;
             // Cached decodes of the old file would show the image as it was before the save, so
-            // the cache is dropped under the same lock its other users take.
-            lock (lk) { cache.Clear(); }
+            // the cache is dropped under the same lock its other users take; the list becomes a copy,
+            // because the insert below shifts the index a look-ahead still loading would be stored under.
+            lock (lk) { cache.Clear(); items = new List<string>(items); }
             // The copy is inserted right after the current item, so idx still points at the source
             // and stepping forward lands on the copy.
             if (!ow) { items.Insert(idx + 1, dest); Toast(overwrite == ow ? "別名で 保存しました: " + Path.GetFileName(dest) : "この 形式は 上書きできないので PNG で 別名 保存しました"); }

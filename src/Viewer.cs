@@ -229,11 +229,13 @@ namespace CyriTia
         {
             try
             {
+                // Unsaved edits are asked about before anything is replaced; declining keeps all as it was.
+                if (ebase != null) { if (!AskLeave()) return; DropEdit(); }
                 StopVideo();
                 zipPath = null;
                 // The cache keys are indexes into items, which is replaced below, so old entries
-                // would point at the wrong files.
-                cache.Clear();
+                // would point at the wrong files; the copy makes a look-ahead still loading drop its bitmap.
+                lock (lk) { foreach (var t in cache.Values) t.Item1.Dispose(); cache.Clear(); items = new List<string>(items); }
                 userRot = 0;
                 bar.Visible = false;
 
@@ -429,8 +431,8 @@ namespace CyriTia
             UpdateTitle();
             Invalidate();
             Trim();
-            // at records which item this timer belongs to; if the user pages away, later ticks
-            // skip the duration check for the stale item.
+            // at records which item this timer belongs to; if the user pages away, the stale timer
+            // stops, so it cannot drop the next video's cover with a message.
             int at = i, waited = 0;
             // At 500 ms per tick, 120 ticks gives the media about 60 seconds to report a duration
             // before the cover is dropped with a message.
@@ -440,7 +442,7 @@ namespace CyriTia
                 waited++;
                 // The timer stops itself once video is hidden or the cover is gone, so a timer
                 // left over from an earlier video does not keep running.
-                if (VideoOn == false) { chk.Stop(); return; }
+                if (VideoOn == false || at != idx) { chk.Stop(); return; }
                 if (!cover.Visible || loop) { chk.Stop(); return; }
                 if (waited > 120 && cover.Visible)
                 {

@@ -136,6 +136,10 @@ namespace CyriTia
                 {
                     if (lossless)
                     {
+                        // 鏡映の 印は 残るので、その 下の 画素は 逆へ 回すと 見た目が 頼んだ 向きに 回る
+                        int orient = 1;
+                        try { orient = BitConverter.ToUInt16(img.GetPropertyItem(0x0112).Value, 0); } catch (Exception) { }
+                        if (Logic.Flip(orient)) addDeg = 360 - addDeg;
                         var enc = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders()
                             .First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                         var ep = new System.Drawing.Imaging.EncoderParameters(1);

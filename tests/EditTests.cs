@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -36,6 +37,10 @@ namespace CyriTia.Tests
             v.Call("Render");
             c = v.Img.GetPixel(5, 5);
             Assert.True(Math.Abs(c.R - c.B) <= 1 && Math.Abs(c.R - c.G) <= 1, c.ToString());
+            // A slider moved just before another edit, with its render still to come
+            ((TrackBar)v.Get("tBright")).Value = 100;
+            v.Press("⇆");
+            Assert.True(v.Base.GetPixel(5, 5).R > c.R + 100, v.Base.GetPixel(5, 5) + " " + c);
             Done(v);
         }
 
@@ -152,6 +157,26 @@ namespace CyriTia.Tests
                     for (int y = 0; y < 300; y++)
                         Assert.Equal(before.GetPixel(x, y), v.Base.GetPixel(x, y));
             }
+            Done(v);
+        }
+
+        [Fact]
+        public void KeepingTheEditWhenAnotherFolderOpensKeepsItsList()
+        {
+            string p;
+            var v = Editing("a.png", 40, 30, Color.Red, out p);
+            v.Press("半分");
+            string other = Pics.Dir();
+            Pics.Make(other, "b.png", 50, 50, Color.Blue);
+            // 保存しますか？ → キャンセル
+            using (var t = new Timer { Interval = 300 })
+            {
+                t.Tick += (s, e) => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != v).ToList()) f.DialogResult = DialogResult.Cancel; };
+                t.Start();
+                v.Open(other);
+            }
+            Assert.Equal(Path.GetFullPath(p), v.Call("CurPath"));
+            Assert.Equal(new Size(20, 15), v.Base.Size);
             Done(v);
         }
 

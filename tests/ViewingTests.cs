@@ -127,6 +127,17 @@ namespace CyriTia.Tests
                 Assert.False(File.Exists(p));
                 Assert.StartsWith("2.png  1 / 1", v.Text);
                 Assert.StartsWith("ごみ箱へ移しました", v.Msg);
+
+                // The look-ahead of 2.png is still loading when 1.png goes: paging on shows 3.png
+                d = Pics.Dir(); p = Pics.Make(d, "1.png", 30, 20, Color.Red);
+                Pics.Make(d, "2.png", 4000, 3000, Color.Blue);
+                Pics.Make(d, "3.png", 30, 20, Color.Green);
+                v.Open(p);
+                v.Key(Keys.Delete);
+                System.Threading.Thread.Sleep(1000);
+                v.Key(Keys.Right);
+                Assert.StartsWith("3.png  2 / 2", v.Text);
+                Assert.Equal(new Size(30, 20), v.Img.Size);
             }
         }
 
