@@ -130,10 +130,11 @@ namespace CyriTia
             off = new Point(Logic.Anchor(off.X, at.X, old, z), Logic.Anchor(off.Y, at.Y, old, z));
             // img can be a reduced preview smaller than the real size in info.Px. Once the zoomed
             // width passes 5% more than the preview holds, the full file is loaded. For example, a
-            // 1000 px preview of a 4000 px photo at zoom 0.3 gives 1200 > 1050, so it reloads.
+            // 1000 px preview of a 4000 px photo at zoom 0.3 gives 1200 > 1050, so it reloads. The
+            // view's unsaved turn (RotateFlipType 1..3 are 90, 180, 270) goes onto the full decode too.
             if (img.Width < Shown2().Width && zoom * Shown2().Width > img.Width * 1.05)
             {
-                try { var b = LoadAt(idx, true); Swap(b.Item1); } catch (Exception) { }
+                try { var b = LoadAt(idx, true); b.Item1.RotateFlip((RotateFlipType)(userRot / 90)); Swap(b.Item1); } catch (Exception) { }
             }
             Layout2(); UpdateTitle(); Invalidate();
         }
