@@ -128,16 +128,20 @@ namespace CyriTia.Tests
                 Assert.StartsWith("2.png  1 / 1", v.Text);
                 Assert.StartsWith("ごみ箱へ移しました", v.Msg);
 
-                // The look-ahead of 2.png is still loading when 1.png goes: paging on shows 3.png
+                // 2.png's look-ahead has loaded but can't store yet (the test holds the viewer's lock)
+                // when 1.png goes: paging on shows 3.png
                 d = Pics.Dir(); p = Pics.Make(d, "1.png", 30, 20, Color.Red);
-                Pics.Make(d, "2.png", 4000, 3000, Color.Blue);
-                Pics.Make(d, "3.png", 30, 20, Color.Green);
+                Pics.Make(d, "2.png", 40, 30, Color.Blue);
+                Pics.Make(d, "3.png", 3000, 2000, Color.Green);
+                object lk = v.Get("lk");
+                System.Threading.Monitor.Enter(lk);
                 v.Open(p);
+                System.Threading.Thread.Sleep(500);
                 v.Key(Keys.Delete);
-                System.Threading.Thread.Sleep(1000);
+                System.Threading.Monitor.Exit(lk);
+                System.Threading.Thread.Sleep(500);
                 v.Key(Keys.Right);
-                Assert.StartsWith("3.png  2 / 2", v.Text);
-                Assert.Equal(new Size(30, 20), v.Img.Size);
+                Assert.StartsWith("3.png  2 / 2  3000 × 2000", v.Text);
             }
         }
 
