@@ -450,7 +450,6 @@ namespace CyriTia
                     Toast("この動画の再生時間を読めませんでした");
                     return;
                 }
-                if (at != idx) return;
                 dynamic o2 = player.Ocx;
                 int pos = o2.playState;
                 // Only playState 3 is accepted before reading currentMedia.duration; other states
