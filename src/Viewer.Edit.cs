@@ -99,11 +99,11 @@ namespace CyriTia
             const float wr = 0.3086f, wg = 0.6094f, wb = 0.0820f;   // NTSC 輝度
             // Saturation mixes each channel toward luminance with these weights; at sat -100, sa
             // is 0 and every output channel equals the weighted grey.
-            float a = (1f - sa) * wr, b2 = (1f - sa) * wg, c = (1f - sa) * wb;
+            float a = (1f - sa) * wr, b = (1f - sa) * wg, c = (1f - sa) * wb;
             return new ColorMatrix(new float[][]
             {
                 new float[]{ ct*(a+sa), ct*a,    ct*a,    0, 0 },
-                new float[]{ ct*b2,    ct*(b2+sa), ct*b2, 0, 0 },
+                new float[]{ ct*b,    ct*(b+sa), ct*b, 0, 0 },
                 new float[]{ ct*c,    ct*c,    ct*(c+sa), 0, 0 },
                 new float[]{ 0,0,0,1,0 },
                 new float[]{ ofs+br+warm, ofs+br, ofs+br-warm, 0, 1 }
@@ -169,7 +169,7 @@ namespace CyriTia
             Render();
             // The size can change through crop, resize or rotate, so the view goes back to
             // fit-to-window.
-            fit = true; Layout2(); UpdateTitle();       // 大きさが 変わっても 画面に 収める
+            fit = true; PlaceImage(); UpdateTitle();       // 大きさが 変わっても 画面に 収める
             ActiveControl = null;
         }
 
@@ -186,7 +186,7 @@ namespace CyriTia
             undoL.RemoveAt(undoL.Count - 1);
             info.Px = ebase.Size; dirty = true;
             Render();
-            Layout2(); UpdateTitle();
+            PlaceImage(); UpdateTitle();
         }
 
         void EditRedo()
@@ -199,7 +199,7 @@ namespace CyriTia
             redoL.RemoveAt(redoL.Count - 1);
             info.Px = ebase.Size; dirty = true;
             Render();
-            Layout2(); UpdateTitle();
+            PlaceImage(); UpdateTitle();
         }
 
         void BuildPanel()
@@ -511,14 +511,13 @@ namespace CyriTia
             // hint belongs to the panel and is gone after a rebuild or the picker view, so a stale
             // label is skipped.
             if (hint == null || hint.IsDisposed) return;
-            string s =
+            hint.Text =
                 tool == Tool.Crop ? "▶ 画像の 上を ドラッグして 範囲を えらび、Enter で 切り抜き" :
                 tool == Tool.Mosaic ? "▶ 画像の 上を なぞると モザイク（Esc で やめる）" :
                 tool == Tool.Brush ? "▶ 画像の 上を なぞって 塗る（Esc で やめる）" :
                 tool == Tool.Picker ? "▶ 画像を クリックして 色を 取る" :
                 tool == Tool.Text ? "▶ 文字を 置きたい 所を クリック" :
                 "Ctrl+Z 戻す ／ Ctrl+Y 進む ／ Ctrl+S 別名で保存";
-            hint.Text = s;
         }
 
         FlowLayoutPanel Row()

@@ -35,7 +35,6 @@ namespace CyriTia
                     Console.WriteLine("open_ms=" + sw.ElapsedMilliseconds);
                     if (args[0] == "--sample")
                     {
-                        // 今日の変更分を全部写す：スクショ・ごみ箱のお知らせ
                         v.showInfo = true;
                         v.Toast("ごみ箱へ移しました（ごみ箱から戻せます）");
                         // Stopping msgT keeps the toast on screen until the screenshot is taken.
@@ -276,7 +275,7 @@ namespace CyriTia
             }
             PlacePen();
             fit = true;
-            Layout2();
+            PlaceImage();
             Invalidate();
             ActiveControl = null;   // ボタンにフォーカスが残ると次のキー入力が ENTER 扱いでクリックされて編集を閉じる
         }
@@ -312,7 +311,7 @@ namespace CyriTia
                 tool = Tool.None;
                 Render();
                 fit = true;
-                Layout2();
+                PlaceImage();
                 UpdateTitle();
             }
             catch

@@ -91,7 +91,7 @@ namespace CyriTia
             try { GC.Collect(); W.SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1)); }
             catch (Exception) { }
         }
-        Size Shown2() { return info.Px; }
+        Size ShownSize() { return info.Px; }
 
         Rectangle View()
         {
@@ -107,12 +107,12 @@ namespace CyriTia
             return r;
         }
 
-        void Layout2()
+        void PlaceImage()
         {
             if (img == null) return;
             var v = View();
-            if (fit) zoom = Logic.Fit(Shown2(), v.Size);
-            int w = (int)(Shown2().Width * zoom), h = (int)(Shown2().Height * zoom);
+            if (fit) zoom = Logic.Fit(ShownSize(), v.Size);
+            int w = (int)(ShownSize().Width * zoom), h = (int)(ShownSize().Height * zoom);
             // In fit mode the offset is reset to 0 before clamping, which centres the image. Y is
             // clamped relative to the view's top, then shifted back by v.Y, so the area under the
             // top band is never counted.
@@ -132,11 +132,11 @@ namespace CyriTia
             // width passes 5% more than the preview holds, the full file is loaded. For example, a
             // 1000 px preview of a 4000 px photo at zoom 0.3 gives 1200 > 1050, so it reloads. The
             // view's unsaved turn (RotateFlipType 1..3 are 90, 180, 270) goes onto the full decode too.
-            if (img.Width < Shown2().Width && zoom * Shown2().Width > img.Width * 1.05)
+            if (img.Width < ShownSize().Width && zoom * ShownSize().Width > img.Width * 1.05)
             {
                 try { var b = LoadAt(idx, true); b.Item1.RotateFlip((RotateFlipType)(userRot / 90)); Swap(b.Item1); } catch (Exception) { }
             }
-            Layout2(); UpdateTitle(); Invalidate();
+            PlaceImage(); UpdateTitle(); Invalidate();
         }
 
         void Full()
@@ -165,7 +165,7 @@ namespace CyriTia
             }
             if (fullBtn != null) fullBtn.Text = fullscreen ? "全画面を やめる" : "⛶ 全画面";
             if (tools != null) tools.Visible = !fullscreen;      // 全画面は 見て 操るだけ
-            PlacePen(); Layout2(); UpdateTitle(); Invalidate();
+            PlacePen(); PlaceImage(); UpdateTitle(); Invalidate();
             if (fullscreen) ToolsWake();
         }
 
@@ -173,7 +173,7 @@ namespace CyriTia
         /// Rotating by 90 or 270 swaps the logical width and height. userRot collects the unsaved
         /// turn modulo 360, and the save bar appears only while a turn is pending outside a ZIP.
         /// </summary>
-        void Rot(int deg) { if (ebase != null) { Turn(deg == 90 ? RotateFlipType.Rotate90FlipNone : RotateFlipType.Rotate270FlipNone); return; } if (img == null) return; img.RotateFlip(deg == 90 ? RotateFlipType.Rotate90FlipNone : RotateFlipType.Rotate270FlipNone); info.Px = new Size(info.Px.Height, info.Px.Width); userRot = (userRot + deg) % 360; bar.Visible = userRot != 0 && zipPath == null; fit = true; Layout2(); UpdateTitle(); Invalidate(); }
+        void Rot(int deg) { if (ebase != null) { Turn(deg == 90 ? RotateFlipType.Rotate90FlipNone : RotateFlipType.Rotate270FlipNone); return; } if (img == null) return; img.RotateFlip(deg == 90 ? RotateFlipType.Rotate90FlipNone : RotateFlipType.Rotate270FlipNone); info.Px = new Size(info.Px.Height, info.Px.Width); userRot = (userRot + deg) % 360; bar.Visible = userRot != 0 && zipPath == null; fit = true; PlaceImage(); UpdateTitle(); Invalidate(); }
 
         void SaveRot()
         {
@@ -323,17 +323,17 @@ namespace CyriTia
             // 右の列で 文字や数を 入力中なら 写真の ショートカットキーを 効かせない
             if (side != null && side.ContainsFocus && (ActiveControl is TextBoxBase || ActiveControl is NumericUpDown || ActiveControl is ComboBox)) return;
             if (EditKey(e)) { e.Handled = true; return; }   // 編集中の キーは ここで
-            Point C() { var v = View(); return new Point(v.Width / 2, v.Y + v.Height / 2); }
+            Point ViewCenter() { var v = View(); return new Point(v.Width / 2, v.Y + v.Height / 2); }
             switch (e.KeyCode)
             {
                 case Keys.Right: case Keys.Down: case Keys.Space: case Keys.Next: Show(Logic.Step(idx, 1, items.Count, false), false); break;
                 case Keys.Left: case Keys.Up: case Keys.Prior: case Keys.Back: Show(Logic.Step(idx, -1, items.Count, false), false); break;
                 case Keys.Home: Show(0, false); break;
                 case Keys.End: Show(items.Count - 1, false); break;
-                case Keys.Oemplus: case Keys.Add: Zoom(Logic.ZoomIn(zoom), C()); break;
-                case Keys.OemMinus: case Keys.Subtract: Zoom(Logic.ZoomOut(zoom), C()); break;
-                case Keys.D0: case Keys.NumPad0: case Keys.Multiply: fit = true; Layout2(); UpdateTitle(); Invalidate(); break;
-                case Keys.D1: case Keys.NumPad1: Zoom(1, C()); break;
+                case Keys.Oemplus: case Keys.Add: Zoom(Logic.ZoomIn(zoom), ViewCenter()); break;
+                case Keys.OemMinus: case Keys.Subtract: Zoom(Logic.ZoomOut(zoom), ViewCenter()); break;
+                case Keys.D0: case Keys.NumPad0: case Keys.Multiply: fit = true; PlaceImage(); UpdateTitle(); Invalidate(); break;
+                case Keys.D1: case Keys.NumPad1: Zoom(1, ViewCenter()); break;
                 case Keys.R: Rot(90); break;
                 case Keys.L: Rot(270); break;
                 case Keys.Delete: Del(); break;
@@ -368,7 +368,7 @@ namespace CyriTia
             // edge zones, so they don't also toggle the zoom.
             if (e.Button != MouseButtons.Left || tool != Tool.None || InEdge(e.Location)) return;
             if (fit && zoom < 1) Zoom(1, e.Location);
-            else { fit = true; Layout2(); UpdateTitle(); Invalidate(); }
+            else { fit = true; PlaceImage(); UpdateTitle(); Invalidate(); }
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -390,8 +390,8 @@ namespace CyriTia
             off.Offset(e.X - drag.X, e.Y - drag.Y);
             drag = e.Location;
             var v = View();
-            off = new Point(Logic.Clamp(off.X, (int)(Shown2().Width * zoom), v.Width),
-                            v.Y + Logic.Clamp(off.Y - v.Y, (int)(Shown2().Height * zoom), v.Height));
+            off = new Point(Logic.Clamp(off.X, (int)(ShownSize().Width * zoom), v.Width),
+                            v.Y + Logic.Clamp(off.Y - v.Y, (int)(ShownSize().Height * zoom), v.Height));
             Invalidate();
         }
 
@@ -399,7 +399,7 @@ namespace CyriTia
         protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); EdgeHover(new Point(-1, -1)); }   // 窓から マウスが 出たら 端の 目印も 消す
 
         protected override void OnResize(EventArgs e)
-        { base.OnResize(e); Layout2(); UpdateTitle(); Invalidate(); }
+        { base.OnResize(e); PlaceImage(); UpdateTitle(); Invalidate(); }
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -416,12 +416,12 @@ namespace CyriTia
             }
             else
             {
-                int w = (int)(Shown2().Width * zoom), h = (int)(Shown2().Height * zoom);
+                int w = (int)(ShownSize().Width * zoom), h = (int)(ShownSize().Height * zoom);
                 var dst = new Rectangle(off.X, off.Y, w, h);
                 // The ratio is taken against img.Width, not the logical size, because img may be a
                 // preview. When one source pixel covers 2 or more screen pixels, nearest neighbour
                 // keeps edges sharp.
-                g.InterpolationMode = zoom * Shown2().Width / img.Width >= 2
+                g.InterpolationMode = zoom * ShownSize().Width / img.Width >= 2
                     ? InterpolationMode.NearestNeighbor : InterpolationMode.HighQualityBicubic;
                 g.PixelOffsetMode = PixelOffsetMode.Half;
 

@@ -21,7 +21,6 @@ namespace CyriTia
 
         Bitmap img;
         Info info = new Info();
-        bool isFull;
         double zoom = 1.0;
         bool fit = true;
         Point off, drag;
@@ -162,7 +161,7 @@ namespace CyriTia
                 AutoSize = false, Left = 12, Top = 12, Width = 520, ForeColor = Color.White
             };
             saveRot.Text = "保存"; saveRot.SetBounds(540, 7, 80, 30);
-            saveRot.BackColor = Color.FromArgb(245, 158, 11); saveRot.FlatStyle = FlatStyle.Flat; saveRot.ForeColor = Color.White;
+            saveRot.BackColor = Amber; saveRot.FlatStyle = FlatStyle.Flat; saveRot.ForeColor = Color.White;
             saveRot.Click += (s, e) => SaveRot();
             undoRot.Text = "元に戻す"; undoRot.SetBounds(626, 7, 90, 30); undoRot.FlatStyle = FlatStyle.Flat;
             undoRot.Click += (s, e) => { userRot = 0; bar.Visible = false; Show(idx, false); };
@@ -177,7 +176,7 @@ namespace CyriTia
                 var fs = (string[])e.Data.GetData(DataFormats.FileDrop);
                 if (fs != null && fs.Length > 0) Open(fs[0]);
             };
-            ContextMenuStrip = Menu();
+            ContextMenuStrip = BuildMenu();
             Application.AddMessageFilter(this);
             FormClosing += (s, e) => StopVideo();
             SetupEdit();
@@ -190,7 +189,7 @@ namespace CyriTia
             try { int on = 1; W.DwmSetWindowAttribute(Handle, 20, ref on, 4); } catch (Exception) { }
         }
 
-        ContextMenuStrip Menu()
+        ContextMenuStrip BuildMenu()
         {
             return new ContextMenuStrip
             {
@@ -288,7 +287,7 @@ namespace CyriTia
 
         // -------- 表示 --------
 
-        Size Screen0()
+        Size ScreenSize()
         {
             return Screen.FromControl(this).Bounds.Size;
         }
@@ -302,7 +301,7 @@ namespace CyriTia
             Stream st = Read(i);
             try
             {
-                Bitmap b = Wic.Load(st, Screen0(), full, out inf);
+                Bitmap b = Wic.Load(st, ScreenSize(), full, out inf);
                 return Tuple.Create(b, inf);
             }
             catch (Exception)
@@ -365,7 +364,7 @@ namespace CyriTia
             Swap(t.Item1);
             info = t.Item2;
             fit = true;
-            Layout2();
+            PlaceImage();
             UpdateTitle();
             Invalidate();
             // Only the next item is preloaded, matching forward paging; Trim then limits how much
@@ -451,10 +450,10 @@ namespace CyriTia
                     return;
                 }
                 dynamic o2 = player.Ocx;
-                int pos = o2.playState;
+                int state = o2.playState;
                 // Only playState 3 is accepted before reading currentMedia.duration; other states
                 // and a missing media object wait for the next tick.
-                if (pos != 3 || o2.currentMedia == null) return;
+                if (state != 3 || o2.currentMedia == null) return;
                 double dur = (double)o2.currentMedia.duration;
                 // A zero or negative duration means it is not known yet, so the check waits
                 // instead of treating the clip as empty.

@@ -42,12 +42,12 @@ namespace CyriTia
             ReadMeta(dec.Frames[0].Metadata as BitmapMetadata, info);
 
             var sz = Logic.DecodeSize(info.Px, Rotated(screen, info.Orient), full);
-            BitmapSource src2 = bs;
+            BitmapSource scaled = bs;
             if (sz != info.Px)
-                src2 = new TransformedBitmap(bs, new System.Windows.Media.ScaleTransform(
+                scaled = new TransformedBitmap(bs, new System.Windows.Media.ScaleTransform(
                     (double)sz.Width / bs.PixelWidth, (double)sz.Height / bs.PixelHeight));
 
-            var conv = new FormatConvertedBitmap(src2, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
+            var conv = new FormatConvertedBitmap(scaled, System.Windows.Media.PixelFormats.Pbgra32, null, 0);
             var bmp = new Bitmap(conv.PixelWidth, conv.PixelHeight, PixelFormat.Format32bppPArgb);
             var bd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                   ImageLockMode.WriteOnly, bmp.PixelFormat);
