@@ -40,7 +40,7 @@ namespace CyriTia
             try
             {
                 int[] a = new int[b.Width * b.Height];
-                for (int y = 0, loopTo = b.Height - 1; y <= loopTo; y++)
+                for (int y = 0; y < b.Height; y++)
                     Marshal.Copy(d.Scan0 + y * d.Stride, a, y * b.Width, b.Width);
                 return a;
             }
@@ -56,7 +56,7 @@ namespace CyriTia
             System.Drawing.Imaging.BitmapData d = b.LockBits(new System.Drawing.Rectangle(0, 0, w, h), System.Drawing.Imaging.ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             try
             {
-                for (int y = 0, loopTo = h - 1; y <= loopTo; y++)
+                for (int y = 0; y < h; y++)
                     Marshal.Copy(a, y * w, d.Scan0 + y * d.Stride, w);
             }
             finally
@@ -98,7 +98,7 @@ namespace CyriTia
                 {
                     int p = Math.Max(0, Math.Min(len - 1, k));
                     int c = s[idx(p)];
-                    sa += (int)((c >> 24) & 0xFF); sr += (int)((c >> 16) & 0xFF); sg += (int)((c >> 8) & 0xFF); sb += (int)(c & 0xFF);
+                    sa += (c >> 24) & 0xFF; sr += (c >> 16) & 0xFF; sg += (c >> 8) & 0xFF; sb += c & 0xFF;
                     // cnt always ends at 2r+1, because clamped taps are still counted. For r=2
                     // every output is the sum of 5 samples divided by 5.
                     cnt++;
@@ -113,10 +113,10 @@ namespace CyriTia
                     // depend on r.
                     int out1 = s[idx(Math.Max(0, i - r))];
                     int in1 = s[idx(Math.Min(len - 1, i + r + 1))];
-                    sa += ((int)((in1 >> 24) & 0xFF) - (int)((out1 >> 24) & 0xFF));
-                    sr += ((int)((in1 >> 16) & 0xFF) - (int)((out1 >> 16) & 0xFF));
-                    sg += ((int)((in1 >> 8) & 0xFF) - (int)((out1 >> 8) & 0xFF));
-                    sb += ((int)(in1 & 0xFF) - (int)(out1 & 0xFF));
+                    sa += ((in1 >> 24) & 0xFF) - ((out1 >> 24) & 0xFF);
+                    sr += ((in1 >> 16) & 0xFF) - ((out1 >> 16) & 0xFF);
+                    sg += ((in1 >> 8) & 0xFF) - ((out1 >> 8) & 0xFF);
+                    sb += (in1 & 0xFF) - (out1 & 0xFF);
                 }
             });
         }
@@ -194,8 +194,7 @@ namespace CyriTia
                 }
                 finally
                 {
-                    if (ia != null)
-                        ((System.IDisposable)ia).Dispose();
+                    ia.Dispose();
                 }
             }
 
@@ -252,8 +251,7 @@ namespace CyriTia
                                     }
                                     finally
                                     {
-                                        if (brush != null)
-                                            ((System.IDisposable)brush).Dispose();
+                                        brush.Dispose();
                                     }
                                 }
                             }
@@ -351,14 +349,12 @@ namespace CyriTia
                             }
                             finally
                             {
-                                if (br != null)
-                                    ((System.IDisposable)br).Dispose();
+                                br.Dispose();
                             }
                         }
                         finally
                         {
-                            if (sf != null)
-                                ((System.IDisposable)sf).Dispose();
+                            sf.Dispose();
                         }
                     }
                 }
@@ -370,8 +366,7 @@ namespace CyriTia
         /// </summary>
         public static System.Drawing.Imaging.ImageFormat FormatOf(string ext)
         {
-            string s = ext;
-            switch (s)
+            switch (ext)
             {
                 case ".jpg":
                 case ".jpeg":
@@ -424,8 +419,7 @@ namespace CyriTia
             }
             finally
             {
-                if (ep != null)
-                    ((System.IDisposable)ep).Dispose();
+                ep.Dispose();
             }
         }
 

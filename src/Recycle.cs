@@ -71,7 +71,7 @@ namespace CyriTia {
             try {
                 Type shellType = Type.GetTypeFromProgID("Shell.Application");
                 dynamic shell = Activator.CreateInstance(shellType);
-                dynamic folder = (dynamic)shell.NameSpace(10);     // 10 = ssfBITBUCKET (휴지통)
+                dynamic folder = shell.NameSpace(10);     // 10 = ssfBITBUCKET (휴지통)
                 string dir = Path.GetDirectoryName(path);
                 string name = Path.GetFileName(path);
 
