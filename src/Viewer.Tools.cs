@@ -432,6 +432,8 @@ namespace CyriTia {
             try {
                 shareName = Path.GetFileName(p);
                 shareFile = await StorageFile.GetFileFromPathAsync(p);
+                // Mono has no Windows Runtime factory, and on x86_64 asking for it ends the program past any catch
+                if (Type.GetType("Mono.Runtime") != null) throw new PlatformNotSupportedException();
                 IDataTransferManagerInterop f = (IDataTransferManagerInterop)WindowsRuntimeMarshal.GetActivationFactory(typeof(DataTransferManager));
                 if (dtm == null) {
                     Guid iid = new Guid("a5caee9b-8708-49d1-8d36-67d25a8da00c");

@@ -246,10 +246,10 @@ namespace CyriTia
                 }
                 else if (Logic.IsZip(path))
                 {
-                    zipPath = path;
                     using (var za = ZipFile.OpenRead(path))
                         items = Logic.Sort(za.Entries.Where(en => en.Length > 0 && Logic.IsImage(en.FullName)
                             && !en.FullName.StartsWith("__MACOSX")).Select(en => en.FullName));
+                    zipPath = path;
                     if (items.Count == 0) { Toast("この ZIP には画像がありません"); return; }
                     Show(0, true);
                 }

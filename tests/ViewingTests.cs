@@ -36,6 +36,11 @@ namespace CyriTia.Tests
                 Assert.StartsWith("1.png  1 / 3", v.Text);
                 v.Key(Keys.End);
                 Assert.StartsWith("10.png  3 / 3", v.Text);
+                File.WriteAllBytes(Path.Combine(d, "bad.zip"), new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                v.Open(Path.Combine(d, "bad.zip"));
+                Assert.StartsWith("開けませんでした: ", v.Msg);
+                v.Key(Keys.Left);
+                Assert.StartsWith("2.png  2 / 3  300 × 200  ", v.Text);
             }
         }
 
