@@ -231,7 +231,6 @@ namespace CyriTia
                 // Unsaved edits are asked about before anything is replaced; declining keeps all as it was.
                 if (ebase != null) { if (!AskLeave()) return; DropEdit(); }
                 StopVideo();
-                zipPath = null;
                 // The cache keys are indexes into items, which is replaced below, so old entries
                 // would point at the wrong files; the copy makes a look-ahead still loading drop its bitmap.
                 lock (lk) { foreach (var t in cache.Values) t.Item1.Dispose(); cache.Clear(); items = new List<string>(items); }
@@ -241,6 +240,7 @@ namespace CyriTia
                 if (Directory.Exists(path))
                 {
                     items = Logic.Sort(Directory.GetFiles(path).Where(Logic.IsMedia));
+                    zipPath = null;
                     if (items.Count == 0) { Toast("このフォルダには画像・動画がありません"); return; }
                     Show(0, true);
                 }
@@ -257,6 +257,7 @@ namespace CyriTia
                 {
                     var d = Path.GetDirectoryName(Path.GetFullPath(path));
                     items = Logic.Sort(Directory.GetFiles(d).Where(Logic.IsMedia));
+                    zipPath = null;
                     // The match ignores case because Windows paths are case-insensitive; a file
                     // the media filter rejects is inserted first so the opened file still shows.
                     int i = items.FindIndex(x => string.Equals(x, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase));

@@ -61,6 +61,11 @@ namespace CyriTia.Tests
                 Assert.Equal("2.png  1 / 2  40 × 30  100% - ネコビューア", v.Text);
                 v.Key(Keys.PageDown);
                 Assert.Equal("10.png  2 / 2  40 × 30  100% - ネコビューア", v.Text);
+                string bad = Path.Combine(d, "bad.zip");
+                File.WriteAllBytes(bad, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 });
+                v.Open(bad);
+                v.Key(Keys.PageUp);
+                Assert.Equal("2.png  1 / 2  40 × 30  100% - ネコビューア", v.Text);
             }
         }
 
